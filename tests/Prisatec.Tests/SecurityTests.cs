@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using DorleNex.Components;
@@ -62,6 +63,30 @@ namespace Prisatec.Tests
             {
                 Interface.ProtectedFiles = old;
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void OneRunningClientIsReported()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "prisatec_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, Path.GetFileNameWithoutExtension(Interface.exename));
+            File.Copy("/bin/sleep", exe);
+            using (Process game = Process.Start(exe, "60"))
+            {
+                try
+                {
+                    string error;
+                    Assert.True(LauncherSecurity.IsGameAlreadyRunning(out error));
+                    Assert.StartsWith("Az Jalvotec2 kliens már fut.", error);
+                }
+                finally
+                {
+                    Process.GetProcessById(game.Id).Kill();
+                    game.WaitForExit();
+                    Directory.Delete(dir, true);
+                }
             }
         }
     }

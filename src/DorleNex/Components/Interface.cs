@@ -156,9 +156,9 @@ namespace DorleNex.Components
             TimeSpan time = TimeSpan.FromSeconds(seconds);
             if (time.TotalHours >= 1)
             {
-                // Whole hours go in the first field, so 90 minutes prints as 2ó 30p once rounded
-                // by the 0 format; Minutes is only the remainder.
-                return string.Format("{0:0}ó {1:00}p", time.TotalHours, time.Minutes);
+                // Whole hours go in the first field, truncated, so 90 minutes prints as 1ó 30p;
+                // Minutes is only the remainder.
+                return string.Format("{0:0}ó {1:00}p", (int)time.TotalHours, time.Minutes);
             }
 
             if (time.TotalMinutes >= 1)

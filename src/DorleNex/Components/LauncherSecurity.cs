@@ -124,9 +124,8 @@ namespace DorleNex.Components
                 return false;
             }
 
-            // More than one matching process is required, so a single running instance is not
-            // reported.
-            if (items != null && items.Length > 1)
+            // Any matching process is reported, so one open client stops a second launch.
+            if (items != null && items.Length > 0)
             {
                 error = "Az Jalvotec2 kliens már fut. Zárd be a futó klienst, majd indítsd újra a launchert.";
                 return true;
