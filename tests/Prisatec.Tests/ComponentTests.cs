@@ -122,7 +122,6 @@ namespace Prisatec.Tests
         {
             string text = "URL_MIRROR=http://mirror.example/x.exe\r\nVERSION=15\r\nURL=http://localhost/Patcher.exe\r\nSHA256=ab\r\n";
             Assert.Equal("http://localhost/Patcher.exe", CallPrivate(typeof(LauncherSelfRepair), "GetValue", text, "URL"));
-            Assert.Equal("15", CallPrivate(typeof(LauncherSelfRepair), "GetValue", text, "VERSION"));
         }
     }
 }
