@@ -11,14 +11,14 @@ namespace DorleNex.Components
     public static class LauncherSelfRepair
     {
         /// <summary>
-        /// Apply runs on the calling context and uses the window's dispatcher, so this must be
-        /// called from the UI thread.
+        /// Apply runs on a pool thread, so the new executable downloads without blocking the
+        /// window; its message goes through the window's dispatcher.
         /// </summary>
         public static void Check(MainWindow window)
         {
             if (string.IsNullOrWhiteSpace(Interface.LauncherUpdateUrl)) return;
             System.Threading.Tasks.Task.Factory.StartNew(() => Download(Interface.LauncherUpdateUrl))
-                .ContinueWith(t => Apply(window, t.Result), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+                .ContinueWith(t => Apply(window, t.Result), System.Threading.Tasks.TaskScheduler.Default);
         }
 
         private static string Download(string url)

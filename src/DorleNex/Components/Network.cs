@@ -168,7 +168,8 @@ namespace DorleNex.Components
 				{
 					lastError = ex.Message;
 					Interface.Log("Patchlista hiba: " + ex.Message);
-					lock (stateLock) { st.FileNote = "újrapróbálás " + (attempt + 1) + "/" + MaxAttempts; }
+					if (attempt < MaxAttempts)
+						lock (stateLock) { st.FileNote = "újrapróbálás " + (attempt + 1) + "/" + MaxAttempts; }
 					// WaitOne returns true when the token is cancelled during the 1.5 s pause
 					// between attempts, which ends the run as cancelled.
 					if (attempt < MaxAttempts && WaitOrCancelled(token, 1500))
