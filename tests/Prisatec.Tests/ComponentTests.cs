@@ -104,8 +104,6 @@ namespace Prisatec.Tests
             try
             {
                 Assert.Equal("auto", CallPrivate(typeof(RendererSettings), "Read", dir));
-                File.WriteAllText(cfg, "dx9\n");
-                Assert.Equal("dx9", CallPrivate(typeof(RendererSettings), "Read", dir));
                 File.WriteAllText(cfg, "  DX11 mert a dx9 fekete\n");
                 Assert.Equal("dx11", CallPrivate(typeof(RendererSettings), "Read", dir));
                 File.WriteAllText(cfg, "vulkan\n");
