@@ -727,8 +727,8 @@ namespace DorleNex.Components
 						lines.Add(entry.Key + "|" + entry.Value.Size + "|" + entry.Value.Ticks + "|" + entry.Value.Hash);
 					// The cache is written to a temp file first so a failed write never leaves a
 					// truncated cache file behind.
-					File.WriteAllLines("patchcache.txt.tmp", lines);
-					string tmp = "patchcache.txt.tmp";
+					string tmp = CacheFileName + ".tmp";
+					File.WriteAllLines(tmp, lines);
 					if (File.Exists(CacheFileName))
 						File.Delete(CacheFileName);
 					File.Move(tmp, CacheFileName);

@@ -48,7 +48,7 @@ namespace DorleNex.Components
             }
             catch (Exception ex)
             {
-                Interface.Log("jalvotec_renderer.cfg olvasás: " + ex.Message);
+                Interface.Log(FileName + " olvasás: " + ex.Message);
             }
             return "auto";
         }
