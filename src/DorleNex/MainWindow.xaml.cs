@@ -173,7 +173,7 @@ namespace DorleNex
 
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
-            Game.StartInterface();
+            Game.StartConfig();
         }
 
         private void Website_Click(object sender, RoutedEventArgs e)

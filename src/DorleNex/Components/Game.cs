@@ -59,7 +59,7 @@ namespace DorleNex.Components
             }
         }
 
-        public static void StartInterface()
+        public static void StartConfig()
         {
             try
             {
