@@ -42,11 +42,11 @@ namespace DorleNex.Components
             string url = GetValue(text, "URL");
             string sha256 = GetValue(text, "SHA256");
             if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(sha256)) return;
-            int lv, cv;
-            if (!Int32.TryParse(version, out lv) || !Int32.TryParse(Interface.selfversion, out cv)) return;
+            int latestVersion, currentVersion;
+            if (!Int32.TryParse(version, out latestVersion) || !Int32.TryParse(Interface.selfversion, out currentVersion)) return;
             // Only a strictly higher published version triggers an update; equal or older is
             // ignored.
-            if (lv <= cv) return;
+            if (latestVersion <= currentVersion) return;
 
             string downloadPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Patcher.new.exe");
             try
